@@ -30,6 +30,9 @@ namespace GemBox.Document
         {
             switch (Path.GetExtension(path).ToLowerInvariant())
             {
+                case ".pdf":
+                    PdfWriter.Render(this).Save(path);
+                    break;
                 default:
                     throw new NotSupportedException("Saving as \"" + Path.GetExtension(path) + "\" is not supported.");
             }
@@ -43,10 +46,10 @@ namespace GemBox.Document
             throw new NotSupportedException("Saving as \"" + Path.GetExtension(path) + "\" is not supported.");
         }
 
-        public DocumentPaginator GetPaginator()
-        {
-            throw new NotSupportedException("The document can not be paginated.");
-        }
+        /// <summary>
+        /// The pages of the same layout as the PDF's.
+        /// </summary>
+        public DocumentPaginator GetPaginator() => new DocumentPaginator(PdfWriter.Render(this).PageCount);
     }
 
     /// <summary>
