@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using GemBox.Document.Tables;
+using SixLabors.ImageSharp;
 
 namespace GemBox.Document
 {
@@ -33,6 +34,9 @@ namespace GemBox.Document
                 case ".pdf":
                     PdfWriter.Render(this).Save(path);
                     break;
+                case ".xps":
+                    PdfWriter.Convert(this, "-sDEVICE=xpswrite", path);
+                    break;
                 default:
                     throw new NotSupportedException("Saving as \"" + Path.GetExtension(path) + "\" is not supported.");
             }
@@ -43,7 +47,20 @@ namespace GemBox.Document
         /// </summary>
         public void Save(string path, ImageSaveOptions options)
         {
-            throw new NotSupportedException("Saving as \"" + Path.GetExtension(path) + "\" is not supported.");
+            var page = Path.GetTempFileName();
+            try
+            {
+                var number = options.PageNumber + 1;
+                PdfWriter.Convert(this, "-sDEVICE=png16m -r96 -dFirstPage=" + number + " -dLastPage=" + number, page);
+                using (var image = Image.Load(page))
+                {
+                    image.Save(path);
+                }
+            }
+            finally
+            {
+                File.Delete(page);
+            }
         }
 
         /// <summary>

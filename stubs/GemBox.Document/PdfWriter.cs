@@ -31,6 +31,23 @@ namespace GemBox.Document
             return renderer;
         }
 
+        /// <summary>
+        /// Converts the document's PDF with Ghostscript, the device and its options given.
+        /// </summary>
+        internal static void Convert(DocumentModel model, string device, string output)
+        {
+            var pdf = Path.GetTempFileName();
+            try
+            {
+                Render(model).Save(pdf);
+                Exec("gs", "-q -dNOPAUSE -dBATCH " + device + " -sOutputFile=\"" + output + "\" \"" + pdf + "\"");
+            }
+            finally
+            {
+                File.Delete(pdf);
+            }
+        }
+
         private static MD.Document Layout(DocumentModel model)
         {
             var document = NewDocument();

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace PelvaLix.Tests
@@ -43,9 +42,7 @@ namespace PelvaLix.Tests
         {
             using (var run = new TestRun())
             {
-                var body = Enumerable.Range(1, 120).Select(i => "\tMeasurement " + i + "      OK");
-                var input = run.Input("long.txt", TestRun.SampleLines.Concat(body).ToArray());
-                var report = TestRun.Licensed(input, run.PathOf("out.pdf"));
+                var report = TestRun.Licensed(run.LongInput(), run.PathOf("out.pdf"));
 
                 TestRun.Capture(report.Save);
 
@@ -55,7 +52,7 @@ namespace PelvaLix.Tests
                 Assert.DoesNotContain("Jane Smith", second);
                 Assert.Contains("Electrical Safety Test Report", second);
                 Assert.Matches(@"Page\s*2", second);
-                Assert.Contains("Measurement 120", PdfText(run.PathOf("out.pdf")));
+                Assert.Contains("Measurement 60", PdfText(run.PathOf("out.pdf")));
             }
         }
 

@@ -46,6 +46,12 @@ namespace PelvaLix.Tests
         }
 
         /// <summary>
+        /// The sample with 60 more plain rows: a report of two pages.
+        /// </summary>
+        public string LongInput() =>
+            Input("long.txt", SampleLines.Concat(Enumerable.Range(1, 60).Select(i => "\tMeasurement " + i + "      OK")).ToArray());
+
+        /// <summary>
         /// Program.Main with these arguments, run in the folder; returns what it printed.
         /// </summary>
         public string Main(params string[] args)
