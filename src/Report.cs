@@ -523,7 +523,7 @@ namespace PelvaLix
                         {
                             lineNumber = lineNumberColor[0].Trim();
                             resultType = lineNumberColor[1].Trim();
-                            resultColor = firstSplit[1].Substring(0, firstSplit[1].Length - headerBottomFontSize);
+                            resultColor = firstSplit[1].Substring(0, firstSplit[1].LastIndexOf(infoSplitter, StringComparison.Ordinal));
                             resultName = firstSplit[1].Substring(firstSplit[1].Length - 5);
                             resultName = firstSplit[1].Substring(firstSplit[1].LastIndexOf(infoSplitter, StringComparison.Ordinal) + infoSplitter.Length);
                             startFound = true;
@@ -862,6 +862,7 @@ namespace PelvaLix
                 _document.Save(fileOut);
             }
             Messages.Done();
+            TryOpenWithIE();
         }
 
         private void TryOpenWithIE()
@@ -874,9 +875,9 @@ namespace PelvaLix
                 return;
             }
 
-            // The URL is built from the current directory, so it points at the output only when
-            // fileOut is a relative path. Backslashes are turned into slashes for the file URL.
-            string path = String.Format("file://" + Environment.CurrentDirectory + "/" + fileOut).Replace('\\', '/');
+            // The URL is built from the output's full path. Backslashes are turned into slashes
+            // for the file URL.
+            string path = String.Format("file://" + Path.GetFullPath(fileOut)).Replace('\\', '/');
 
             Messages.TryOpen(path);
 

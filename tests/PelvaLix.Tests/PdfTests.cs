@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace PelvaLix.Tests
@@ -94,6 +96,43 @@ namespace PelvaLix.Tests
 
                 Assert.Contains("Deleting existing " + run.PathOf("out.pdf"), output);
                 Assert.Contains("Jane Smith", PdfText(run.PathOf("out.pdf")));
+            }
+        }
+
+        [Fact]
+        public void AResultBlockShowsItsWholeType()
+        {
+            using (var run = new TestRun())
+            {
+                var input = run.Input("report.txt", TestRun.SampleLines.Concat(new[] { "3 #C0C0FF\tInsulation      OK", "\tInfo" }).ToArray());
+
+                TestRun.Capture(TestRun.Licensed(input, run.PathOf("out.pdf")).Save);
+
+                Assert.Matches(@"3\s+Insulation\s+OK", PdfText(run.PathOf("out.pdf")));
+            }
+        }
+
+        [Fact]
+        public void APdfIsHandedToTheBrowserByItsFullPath()
+        {
+            var programFiles = Environment.GetEnvironmentVariable("PROGRAMFILES");
+            using (var run = new TestRun())
+            {
+                var report = TestRun.Licensed(run.Input("report.txt"), run.PathOf("out.pdf"));
+                try
+                {
+                    Environment.SetEnvironmentVariable("PROGRAMFILES", run.Folder);
+                    var output = TestRun.Capture(report.Save);
+                    Assert.Contains("Trying to open file://" + run.PathOf("out.pdf") + " ...", output);
+                    Assert.Contains("Can not find Internet Explorer.", output);
+
+                    Environment.SetEnvironmentVariable("PROGRAMFILES", Path.Combine(TestRun.Root, "stubs"));
+                    Assert.DoesNotContain("Can not find Internet Explorer.", TestRun.Capture(report.Save));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PROGRAMFILES", programFiles);
+                }
             }
         }
     }

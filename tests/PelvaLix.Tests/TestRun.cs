@@ -16,7 +16,12 @@ namespace PelvaLix.Tests
     /// </summary>
     internal sealed class TestRun : IDisposable
     {
-        public static readonly string[] SampleLines = File.ReadAllLines(FindSample());
+        /// <summary>
+        /// The repository's root folder.
+        /// </summary>
+        public static readonly string Root = FindRoot();
+        public static readonly string Sample = Path.Combine(Root, "examples", "report.txt");
+        public static readonly string[] SampleLines = File.ReadAllLines(Sample);
 
         public TestRun()
         {
@@ -36,7 +41,7 @@ namespace PelvaLix.Tests
             var path = PathOf(name);
             if (lines.Length == 0)
             {
-                File.Copy(FindSample(), path);
+                File.Copy(Sample, path);
             }
             else
             {
@@ -120,14 +125,14 @@ namespace PelvaLix.Tests
         public static void Call(Report report, string method) =>
             typeof(Report).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(report, null);
 
-        private static string FindSample()
+        private static string FindRoot()
         {
             var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(folder.FullName, "examples", "report.txt")))
             {
                 folder = folder.Parent;
             }
-            return Path.Combine(folder.FullName, "examples", "report.txt");
+            return folder.FullName;
         }
 
         public void Dispose() => Directory.Delete(Folder, true);
