@@ -37,6 +37,23 @@ namespace GemBox.Document
                 case ".xps":
                     PdfWriter.Convert(this, "-sDEVICE=xpswrite", path);
                     break;
+                case ".docx":
+                case ".docm":
+                case ".dotx":
+                case ".dotm":
+                    WordWriter.Save(this, path);
+                    break;
+                case ".html":
+                case ".htm":
+                    File.WriteAllText(path, HtmlWriter.Html(this));
+                    break;
+                case ".mhtml":
+                case ".mht":
+                    File.WriteAllText(path, HtmlWriter.Mhtml(this));
+                    break;
+                case ".rtf":
+                    File.WriteAllText(path, RtfWriter.Rtf(this));
+                    break;
                 default:
                     throw new NotSupportedException("Saving as \"" + Path.GetExtension(path) + "\" is not supported.");
             }
@@ -109,6 +126,8 @@ namespace GemBox.Document
         internal const double PageWidth = 595.3, PageHeight = 841.9;
 
         public PageMargins PageMargins { get; set; } = new PageMargins();
+
+        internal double TextWidth => PageWidth - PageMargins.Left - PageMargins.Right;
     }
 
     public sealed class PageMargins

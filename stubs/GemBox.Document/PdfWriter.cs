@@ -62,15 +62,15 @@ namespace GemBox.Document
                 setup.DifferentFirstPageHeaderFooter = true;
                 setup.HeaderDistance = margins.Top;
                 setup.FooterDistance = margins.Bottom;
-                Fill(target.Headers.FirstPage.Elements, first?.Blocks, TextWidth(section));
-                Fill(target.Headers.Primary.Elements, rest?.Blocks, TextWidth(section));
+                Fill(target.Headers.FirstPage.Elements, first?.Blocks, section.PageSetup.TextWidth);
+                Fill(target.Headers.Primary.Elements, rest?.Blocks, section.PageSetup.TextWidth);
                 // MigraDoc lays the blocks of a footer over each other, but not when they stand
                 // in one table cell.
                 foreach (var footerTable in new[] { target.Footers.FirstPage.AddTable(), target.Footers.Primary.AddTable() })
                 {
                     footerTable.LeftPadding = footerTable.RightPadding = 0;
-                    footerTable.AddColumn(TextWidth(section));
-                    Fill(footerTable.AddRow().Cells[0].Elements, footer?.Blocks, TextWidth(section));
+                    footerTable.AddColumn(section.PageSetup.TextWidth);
+                    Fill(footerTable.AddRow().Cells[0].Elements, footer?.Blocks, section.PageSetup.TextWidth);
                 }
 
                 // MigraDoc does not push the body below a header: the margins make room for the
@@ -85,7 +85,7 @@ namespace GemBox.Document
                     spacer.Format.LineSpacingRule = MD.LineSpacingRule.Exactly;
                     spacer.Format.LineSpacing = firstHeight - restHeight;
                 }
-                Fill(target.Elements, section.Blocks, TextWidth(section));
+                Fill(target.Elements, section.Blocks, section.PageSetup.TextWidth);
             }
             return document;
         }
@@ -109,8 +109,6 @@ namespace GemBox.Document
             return target;
         }
 
-        private static double TextWidth(Section section) => PageSetup.PageWidth - section.PageSetup.PageMargins.Left - PageMargins.Right;
-
         /// <summary>
         /// The height of a header or footer, laid out alone as the body of a page.
         /// </summary>
@@ -119,7 +117,7 @@ namespace GemBox.Document
             var document = NewDocument();
             var target = AddSection(document, section);
             target.PageSetup.TopMargin = 0;
-            Fill(target.Elements, headerFooter?.Blocks, TextWidth(section));
+            Fill(target.Elements, headerFooter?.Blocks, section.PageSetup.TextWidth);
             var renderer = new DocumentRenderer(document);
             renderer.PrepareDocument();
             var areas = renderer.GetRenderInfoFromPage(1).Select(info => info.LayoutInfo.ContentArea);

@@ -41,7 +41,7 @@ namespace PelvaLix.Tests
             var path = PathOf(name);
             if (lines.Length == 0)
             {
-                File.Copy(Sample, path);
+                File.Copy(Sample, path, true);
             }
             else
             {
