@@ -18,7 +18,7 @@ namespace GemBox.Document
             foreach (var section in model.Sections)
             {
                 html.Append("<div style=\"width:" + Pt(section.PageSetup.TextWidth) + "\">\n");
-                var header = section.Find(HeaderFooterType.HeaderFirst) ?? section.Find(HeaderFooterType.HeaderDefault);
+                var header = section.FirstPageHeader;
                 Write(html, header?.Blocks, section.PageSetup.TextWidth);
                 Write(html, section.Blocks, section.PageSetup.TextWidth);
                 Write(html, section.Find(HeaderFooterType.FooterDefault)?.Blocks, section.PageSetup.TextWidth);

@@ -116,6 +116,11 @@ namespace GemBox.Document
         public List<Block> Blocks { get; } = new List<Block>();
 
         internal HeaderFooter Find(HeaderFooterType type) => HeadersFooters.Find(hf => hf.HeaderFooterType == type);
+
+        /// <summary>
+        /// The header of the first page: HeaderFirst, else HeaderDefault.
+        /// </summary>
+        internal HeaderFooter FirstPageHeader => Find(HeaderFooterType.HeaderFirst) ?? Find(HeaderFooterType.HeaderDefault);
     }
 
     public sealed class PageSetup

@@ -56,7 +56,7 @@ namespace GemBox.Document
                 var target = AddSection(document, section);
                 var setup = target.PageSetup;
                 var margins = section.PageSetup.PageMargins;
-                var first = section.Find(HeaderFooterType.HeaderFirst) ?? section.Find(HeaderFooterType.HeaderDefault);
+                var first = section.FirstPageHeader;
                 var rest = section.Find(HeaderFooterType.HeaderDefault);
                 var footer = section.Find(HeaderFooterType.FooterDefault);
                 setup.DifferentFirstPageHeaderFooter = true;
@@ -197,7 +197,7 @@ namespace GemBox.Document
                 {
                     var targetCell = targetRow.Cells[column];
                     var padding = cell.CellFormat.Padding;
-                    var background = cell.CellFormat.BackgroundColor.IsEmpty ? table.TableFormat.BackgroundColor : cell.CellFormat.BackgroundColor;
+                    var background = table.CellBackground(cell);
                     targetCell.MergeRight = cell.ColumnSpan - 1;
                     if (!background.IsEmpty)
                     {

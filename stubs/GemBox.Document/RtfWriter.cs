@@ -24,7 +24,7 @@ namespace GemBox.Document
                 body.Append("\\sectd\\titlepg\\pgwsxn" + Twips(PageSetup.PageWidth) + "\\pghsxn" + Twips(PageSetup.PageHeight));
                 body.Append("\\marglsxn" + Twips(margins.Left) + "\\margrsxn" + Twips(PageMargins.Right) + "\\margtsxn" + Twips(margins.Top) + "\\margbsxn" + Twips(margins.Bottom));
                 body.Append("\\headery" + Twips(margins.Top) + "\\footery" + Twips(margins.Bottom) + "\n");
-                var first = section.Find(HeaderFooterType.HeaderFirst) ?? section.Find(HeaderFooterType.HeaderDefault);
+                var first = section.FirstPageHeader;
                 var footer = section.Find(HeaderFooterType.FooterDefault);
                 foreach (var part in new[] { ("headerf", first), ("header", section.Find(HeaderFooterType.HeaderDefault)), ("footerf", footer), ("footer", footer) })
                 {
@@ -83,7 +83,7 @@ namespace GemBox.Document
                 foreach (var cell in row.Cells)
                 {
                     int start = column, index = r;
-                    var background = cell.CellFormat.BackgroundColor.IsEmpty ? table.TableFormat.BackgroundColor : cell.CellFormat.BackgroundColor;
+                    var background = table.CellBackground(cell);
                     rtf.Append(background.IsEmpty ? "" : "\\clcbpat" + Color(background));
                     rtf.Append(Borders("\\clbrdr", side => table.CellBorder(index, start, cell, side)));
                     column += cell.ColumnSpan;

@@ -50,6 +50,11 @@ namespace GemBox.Document.Tables
         }
 
         /// <summary>
+        /// A cell's background: its own, else the table's.
+        /// </summary>
+        internal Color CellBackground(TableCell cell) => cell.CellFormat.BackgroundColor.IsEmpty ? TableFormat.BackgroundColor : cell.CellFormat.BackgroundColor;
+
+        /// <summary>
         /// The border drawn on one side of the cell that starts at grid column `column` of row
         /// `row`: the cell's own, else the table's outer side at the table's edge and its inside
         /// lines elsewhere. Null where none is drawn.

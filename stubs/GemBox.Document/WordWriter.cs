@@ -31,7 +31,7 @@ namespace GemBox.Document
                     var margins = section.PageSetup.PageMargins;
                     var properties = new W.SectionProperties();
                     var footer = section.Find(HeaderFooterType.FooterDefault);
-                    foreach (var (source, kind) in new[] { (section.Find(HeaderFooterType.HeaderFirst), W.HeaderFooterValues.First), (section.Find(HeaderFooterType.HeaderDefault), W.HeaderFooterValues.Default) })
+                    foreach (var (source, kind) in new[] { (section.FirstPageHeader, W.HeaderFooterValues.First), (section.Find(HeaderFooterType.HeaderDefault), W.HeaderFooterValues.Default) })
                     {
                         var part = main.AddNewPart<HeaderPart>();
                         part.Header = new W.Header(HeaderFooterBlocks(source, width));
@@ -128,7 +128,7 @@ namespace GemBox.Document
                 {
                     int start = column, index = r;
                     var padding = cell.CellFormat.Padding;
-                    var background = cell.CellFormat.BackgroundColor.IsEmpty ? table.TableFormat.BackgroundColor : cell.CellFormat.BackgroundColor;
+                    var background = table.CellBackground(cell);
                     var properties = new W.TableCellProperties(
                         new W.TableCellWidth { Type = W.TableWidthUnitValues.Dxa, Width = Twips(widths.Skip(column).Take(cell.ColumnSpan).Sum()).ToString() },
                         new W.GridSpan { Val = cell.ColumnSpan },
