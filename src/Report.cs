@@ -484,8 +484,8 @@ namespace PelvaLix
             var table = CreateBodyHeader();
             bool startFound = false;
             string lineNumber = null;
-            string resultType = "";
-            string resultColor = null;
+            string hexColor = "";
+            string resultType = null;
             string resultName = null;
             string resultInfo = null;
             const string infoSplitter = "      ";
@@ -522,8 +522,8 @@ namespace PelvaLix
                         if (!startFound)
                         {
                             lineNumber = lineNumberColor[0].Trim();
-                            resultType = lineNumberColor[1].Trim();
-                            resultColor = firstSplit[1].Substring(0, firstSplit[1].LastIndexOf(infoSplitter, StringComparison.Ordinal));
+                            hexColor = lineNumberColor[1].Trim();
+                            resultType = firstSplit[1].Substring(0, firstSplit[1].LastIndexOf(infoSplitter, StringComparison.Ordinal));
                             resultName = firstSplit[1].Substring(firstSplit[1].Length - 5);
                             resultName = firstSplit[1].Substring(firstSplit[1].LastIndexOf(infoSplitter, StringComparison.Ordinal) + infoSplitter.Length);
                             startFound = true;
@@ -533,7 +533,7 @@ namespace PelvaLix
                             resultInfo = firstSplit[1];
                             startFound = false;
 
-                            var resultHeaders = CreateResultHeaderRows(lineNumber, resultType, resultColor, resultName, resultInfo);
+                            var resultHeaders = CreateResultHeaderRows(lineNumber, hexColor, resultType, resultName, resultInfo);
 
                             table.Rows.Add(resultHeaders[0]);
                             table.Rows.Add(resultHeaders[1]);
