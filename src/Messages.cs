@@ -24,7 +24,7 @@ namespace PelvaLix
             Console.WriteLine($"   {AppDomain.CurrentDomain.FriendlyName} <input_file> <output_file> <font>");
             Console.WriteLine("");
 
-            Console.WriteLine("If <output_file> is missing, <input_file> name will be taken and extension will be set to \"PDF\"."); ;
+            Console.WriteLine("If <output_file> is missing, <input_file> name will be taken and extension will be set to \"PDF\".");
 
             Console.WriteLine("Supported output formats are:");
             Console.WriteLine("   Documents: PDF (default), DOCX, DOCM, DOTX, DOTM, HTML, MHTML and RTF.");

@@ -490,7 +490,9 @@ namespace PelvaLix
             string resultInfo = null;
             const string infoSplitter = "      ";
 
-            int lineIndex = DocumentProperties.Count + Convert.ToInt32(true);
+            // The header lines and "===" (each a key of DocumentProperties) and the caption line
+            // come before the body.
+            int lineIndex = DocumentProperties.Count + 1;
 
             try
             {
@@ -507,7 +509,6 @@ namespace PelvaLix
                         lineNumberColor = firstSplit[0].Split(new[] { ' ' });
                     }
 
-                    int _ = -1;
                     // && binds tighter than ||, so an open block (startFound) always enters here.
                     // A new block starts only when the first tab field is exactly two
                     // space-separated tokens and the first token parses as an integer.
@@ -557,7 +558,7 @@ namespace PelvaLix
             {
                 throw new Exception(string.Format("\r\nERROR in file {0} in line {1}. Verify expected format.", fileIn, lineIndex) +
                     "\r\nEach line of report body is expected to contain at least one tab." +
-                    "\r\nIf line starts with a number it must continue with a space and a hex color.", e); ;
+                    "\r\nIf line starts with a number it must continue with a space and a hex color.", e);
             }
 
             _document.Sections[0].Blocks.Add(table);
