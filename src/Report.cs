@@ -50,23 +50,23 @@ namespace PelvaLix
             Bold = true,
             Italic = true,
             UnderlineStyle = UnderlineType.Single,
-            Size = 12,
+            Size = headerTopFontSize,
         };
 
-        private static readonly CharacterFormat _cfHeaderTopValue1 = new CharacterFormat { Bold = true, Size = 14 };
-        private static readonly CharacterFormat _cfHeaderTopValue2 = new CharacterFormat { Bold = true, Size = 12 };
+        private static readonly CharacterFormat _cfHeaderTopValue1 = new CharacterFormat { Bold = true, Size = headerTopValue1FontSize };
+        private static readonly CharacterFormat _cfHeaderTopValue2 = new CharacterFormat { Bold = true, Size = headerTopValue2FontSize };
 
         private static readonly CharacterFormat _cfHeaderBottom = new CharacterFormat
         {
             Bold = true,
             Italic = true,
             UnderlineStyle = UnderlineType.Single,
-            Size = 10
+            Size = headerBottomFontSize
         };
 
         private static readonly CharacterFormat _cfHeaderBottomData = new CharacterFormat
         {
-            Size = 10,
+            Size = headerBottomFontSize,
         }; 
 
         private static readonly TableFormat _tfDefault = new TableFormat() { PreferredWidth = new TableWidth(100, TableWidthUnit.Percentage) };
@@ -184,7 +184,7 @@ namespace PelvaLix
         private const int waitDelete = 5;
 
         /// <summary>
-        /// Must match the 30-point width of the "No" header cell.
+        /// The width of the "No" header cell, in points.
         /// </summary>
         private const int lineNumberWidth = 30;
 
@@ -389,9 +389,9 @@ namespace PelvaLix
 
         private Table CreateBodyHeader()
         {
-            // The "No" column is 30 points wide, matching lineNumberWidth, and "Results" spans two
+            // The "No" column is lineNumberWidth points wide, and "Results" spans two
             // columns. That lets this single header row sit over the three-cell body rows.
-            var table = new Table(_document, new TableRow(_document, new TableCell(_document, new Paragraph(_document, new Run(_document, "No") { CharacterFormat = new CharacterFormat() { Bold = true } }) { ParagraphFormat = _pNoSpaceAroundCenterAligned.Clone() }) { CellFormat = new TableCellFormat() { PreferredWidth = new TableWidth(30, TableWidthUnit.Point), BackgroundColor = _cHeaderFooter, Padding = _pNoPadding } }, new TableCell(_document, new Paragraph(_document, new Run(_document, "  Results") { CharacterFormat = new CharacterFormat() { Bold = true, } }) { ParagraphFormat = _pNoSpaceAround.Clone() }) { ColumnSpan = 2, CellFormat = new TableCellFormat() { BackgroundColor = _cHeaderFooter, Padding = _pNoPadding } }))
+            var table = new Table(_document, new TableRow(_document, new TableCell(_document, new Paragraph(_document, new Run(_document, "No") { CharacterFormat = new CharacterFormat() { Bold = true } }) { ParagraphFormat = _pNoSpaceAroundCenterAligned.Clone() }) { CellFormat = new TableCellFormat() { PreferredWidth = new TableWidth(lineNumberWidth, TableWidthUnit.Point), BackgroundColor = _cHeaderFooter, Padding = _pNoPadding } }, new TableCell(_document, new Paragraph(_document, new Run(_document, "  Results") { CharacterFormat = new CharacterFormat() { Bold = true, } }) { ParagraphFormat = _pNoSpaceAround.Clone() }) { ColumnSpan = 2, CellFormat = new TableCellFormat() { BackgroundColor = _cHeaderFooter, Padding = _pNoPadding } }))
             { TableFormat = _tfDefault };
 
             table.Rows[0].Cells[0].CellFormat.Borders.ClearBorders();
