@@ -58,7 +58,7 @@ namespace PelvaLix
             Console.WriteLine("");
             Console.WriteLine(requiredHeaders);
         }
-        public static void Delete_fail(string fileName) {
+        public static void Delete_begin(string fileName) {
             Console.ForegroundColor = ConsoleColor.Yellow;
             Console.WriteLine("   Deleting existing " + fileName);
             Console.ResetColor();

@@ -292,7 +292,7 @@ namespace PelvaLix
 
                 var lines = new List<string>();
 
-                bool bothCaptions = false;
+                bool captionsPassed = false;
 
                 bool headerPassed = false;
                 // Lines up to and including the first "===" belong to the header, and the single
@@ -310,9 +310,9 @@ namespace PelvaLix
                         continue;
                     }
 
-                    if (!bothCaptions)
+                    if (!captionsPassed)
                     {
-                        bothCaptions = true;
+                        captionsPassed = true;
                         continue;
                     }
 
@@ -569,7 +569,7 @@ namespace PelvaLix
 
         #region Header and footer
 
-        private Table CreateHeader1()
+        private Table CreateHeaderOperatorAndSite()
         {
             var padding = new Padding(0, 10, 0, 0);
             var table = new Table(
@@ -678,7 +678,7 @@ namespace PelvaLix
             return table; 
         }
 
-        private Table CreateHeader2()
+        private Table CreateHeaderInstrumentsData()
         {
             // Every row spans five grid columns: 2+2+1, 1+1+1+1+1 and 1+1+1+2. Changing a
             // ColumnSpan means rebalancing the other cells in that row.
@@ -795,7 +795,7 @@ namespace PelvaLix
             // The full header (title, operator and site block, spacer, instrument block) is used
             // for the first page. Later pages carry only the title.
             _section.HeadersFooters.Add(new HeaderFooter(_document, HeaderFooterType.HeaderFirst,
-                title.Clone(true), CreateHeader1(), CreateHeaderSpacer(), CreateHeader2()));
+                title.Clone(true), CreateHeaderOperatorAndSite(), CreateHeaderSpacer(), CreateHeaderInstrumentsData()));
 
             _section.HeadersFooters.Add(new HeaderFooter(_document, HeaderFooterType.HeaderDefault,
                 title.Clone(true)));
@@ -825,7 +825,7 @@ namespace PelvaLix
             {
                 try
                 {
-                    Messages.Delete_fail(fileName);
+                    Messages.Delete_begin(fileName);
                     File.Delete(fileName);
                 } catch (Exception e)
                 {
