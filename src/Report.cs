@@ -842,7 +842,6 @@ namespace PelvaLix
             {
                 var saveOptions = new ImageSaveOptions();
                 var pages = _document.GetPaginator().Pages.Count;
-                string fileName = fileOutName;
 
                 // ImageSaveOptions.PageNumber is zero-based, while the file suffix is one-based
                 // and three digits wide. Example: page index 0 of "out/report.png" is written to
@@ -850,7 +849,7 @@ namespace PelvaLix
                 for (int i = 0; i < pages; i++)
                 {
                     int pageNumber = (i + 1);
-                    var fileOutNamePage = String.Format("{0}_{1:D3}.{2}", fileName, pageNumber, fileOutExtension);
+                    var fileOutNamePage = String.Format("{0}_{1:D3}.{2}", fileOutName, pageNumber, fileOutExtension);
                     Messages.Save_current(fileOutNamePage);
                     saveOptions.PageNumber = i;
                     DeleteFile(fileOutNamePage);
@@ -871,14 +870,14 @@ namespace PelvaLix
             // Only these output types are handed to the browser, and other outputs return
             // silently.
             string[] openable = { "pdf", "htm", "html" };
-            if (!openable.Contains(fileOutExtension.ToLower()))
+            if (!openable.Contains(fileOutExtension))
             {
                 return;
             }
 
             // The URL is built from the output's full path. Backslashes are turned into slashes
             // for the file URL.
-            string path = String.Format("file://" + Path.GetFullPath(fileOut)).Replace('\\', '/');
+            string path = ("file://" + Path.GetFullPath(fileOut)).Replace('\\', '/');
 
             Messages.TryOpen(path);
 
