@@ -84,9 +84,9 @@ namespace PelvaLix
             Console.WriteLine("   " + currentFileName + "...");
             Console.ResetColor();
         }
-        public static void TryOpen(string arg) {
+        public static void TryOpen(string path) {
             Console.ForegroundColor = ConsoleColor.Yellow;
-            Console.WriteLine("Trying to open " + arg + " ...");
+            Console.WriteLine("Trying to open " + path + " ...");
             Console.ResetColor();
         }
         public static void Read_begin(string fileIn) {
